@@ -4,6 +4,7 @@ using System.Linq;
 using System.Text;
 using Microsoft.SmartDevice.Connectivity;
 using NDesk.Options;
+using Mono.Options;
 using System.Net.Sockets;
 using System.Net;
 using System.Globalization;
