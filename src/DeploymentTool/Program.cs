@@ -150,10 +150,10 @@ namespace DeploymentTool
             }
 
             Console.WriteLine("Installing new xap");
-            RemoteApplication app2 = targetDevice.InstallApplication(appId, appId, "NormalApp", IconLocation, _xapname);
+            RemoteApplication newApp = targetDevice.InstallApplication(appId, appId, "NormalApp", IconLocation, _xapname);
             Console.WriteLine("Installed new xap");
 
-            app2.Launch();
+            newApp.Launch();
 
             RunDebugOutputServer();
         }
